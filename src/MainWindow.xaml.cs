@@ -1938,7 +1938,7 @@ public partial class MainWindow : Window
             if (LblBgColor != null) LblBgColor.Visibility = Visibility.Collapsed;
             if (TxtElemBgColor != null) TxtElemBgColor.Visibility = Visibility.Collapsed;
         }
-        else if (_selectedElement.Name == "SimMediaSocial")
+        else if (_selectedElement.Name == "SimSocialMedia")
         {
             if (LblBgColor != null) LblBgColor.Visibility = Visibility.Collapsed;
             if (TxtElemBgColor != null) TxtElemBgColor.Visibility = Visibility.Collapsed;
