@@ -75,7 +75,7 @@ public partial class MainWindow : Window
         TxtLicenseInfo.Text = expirationMsg;
         
         // Set default license URL if empty
-        TxtLicenseUrl.Text = "https://licencias.launcher.example/check_license.php";
+        if (string.IsNullOrWhiteSpace(TxtLicenseUrl.Text)) TxtLicenseUrl.Text = "https://licencias.launcher.example/check_license.php";
 
         if (!string.IsNullOrWhiteSpace(licenseDomain))
         {
