@@ -681,6 +681,7 @@ public partial class MainWindow : Window
         
         if (SimServerVersion != null)
         {
+            SetElementColor(SimServerVersion, getVal("ServerVersionBgColor"), true);
             SetElementColor(SimServerVersion, getVal("ServerVersionFgColor"), false);
         }
     }
@@ -964,7 +965,7 @@ public partial class MainWindow : Window
             Uri scriptUrl = new Uri(new Uri(deployUrl), "deploy_patch.php");
             using var httpClient = new HttpClient();
             
-            string query = $"?file={System.Net.WebUtility.UrlEncode(zipName)}&token={System.Net.WebUtility.UrlEncode("YOUR_DEPLOY_TOKEN")}";
+            string query = $"?file={System.Net.WebUtility.UrlEncode(zipName)}&token={System.Net.WebUtility.UrlEncode(ftpService.DeployScriptToken)}";
             
             LblStatus.Text = $"Desplegando parche en el servidor...";
             var response = await httpClient.GetAsync(new Uri(scriptUrl + query));

@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Immutable;
 using System.IO;
 using System.Linq;
@@ -28,9 +29,9 @@ public class ConfigCompilerService
     {
         errorMsg = string.Empty;
         // Every string field goes through Escape and booleans are lowered to true/false, because
-        // they are pasted straight into C# source. Integers are inserted through the current
-        // culture's formatting, so a negative value is emitted with that culture's sign character.
-        string sourceCode = $@"
+        // they are pasted straight into C# source. Integers are formatted with the invariant
+        // culture, so a negative value is always emitted with an ASCII minus sign.
+        string sourceCode = FormattableString.Invariant($@"
 using System;
 
 namespace MuLauncher.Config
@@ -148,7 +149,7 @@ namespace MuLauncher.Config
         public static string ServerVersionBgColor = ""{Escape(config.ServerVersionBgColor)}"";
         public static string ServerVersionFgColor = ""{Escape(config.ServerVersionFgColor)}"";
     }}
-}}";
+}}");
 
         // Compiles against the bundled .NET 8 reference set rather than the running process's
         // assemblies, so the result does not depend on what is loaded locally.

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Security.Cryptography;
 using System.Threading.Tasks;
 using FluentFTP;
 
@@ -19,10 +20,10 @@ public class FtpDeployService
 
     public const string DeployScriptFileName = "deploy_patch.php";
     /// <summary>
-    /// This token is written into the PHP script and must match the token query parameter sent when
-    /// calling it.
+    /// A new random token for each service. It is written into the PHP script and must match the
+    /// token query parameter sent when calling it.
     /// </summary>
-    public const string DeployScriptToken = "YOUR_DEPLOY_TOKEN";
+    public string DeployScriptToken { get; } = Convert.ToHexString(RandomNumberGenerator.GetBytes(32));
 
     public FtpDeployService(string host, string user, string pass, int port = 21)
     {
@@ -54,7 +55,7 @@ public class FtpDeployService
     /// itself on success; it therefore has to be uploaded again before each deployment. basename
     /// strips any path from the file parameter, and patch.zip is used when it is absent.
     /// </summary>
-    public static string GetDeployScriptContent()
+    public string GetDeployScriptContent()
     {
         return @"<?php
 $token = '" + DeployScriptToken + @"';
@@ -109,8 +110,8 @@ if ($zip->open($zipPath) === TRUE) {
     }
 
     /// <summary>
-    /// The manifest goes up before the directory. The mirror pass then deletes anything remote that
-    /// is not in sourceDir, which includes the manifest if sourceDir does not contain it.
+    /// The mirror pass deletes anything remote that is not in sourceDir, so the manifest goes up
+    /// after the directory and stays even when sourceDir does not contain it.
     /// </summary>
     public async Task UploadManifestAndUpdateAsync(string manifestPath, string sourceDir, string remotePath, IProgress<FtpProgress>? progress)
     {
@@ -123,8 +124,8 @@ if ($zip->open($zipPath) === TRUE) {
         
         var manifestFileName = Path.GetFileName(manifestPath);
         var manifestRemotePath = remotePath.TrimEnd('/') + "/" + manifestFileName;
-        await client.UploadFile(manifestPath, manifestRemotePath, FtpRemoteExists.Overwrite, false, FtpVerify.None, progress);
         await client.UploadDirectory(sourceDir, remotePath, FtpFolderSyncMode.Mirror, FtpRemoteExists.Overwrite, progress: progress);
+        await client.UploadFile(manifestPath, manifestRemotePath, FtpRemoteExists.Overwrite, false, FtpVerify.None, progress);
         
         await client.Disconnect();
     }

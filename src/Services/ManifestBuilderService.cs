@@ -30,8 +30,8 @@ public class ManifestBuilderService
 
             // Temporary files, databases, a previous manifest and local log and version files are
             // left out so client-side state is never pushed as part of the patch.
-            if (relativePath.EndsWith(".tmp") || 
-                relativePath.EndsWith(".db") || 
+            if (relativePath.EndsWith(".tmp", StringComparison.OrdinalIgnoreCase) || 
+                relativePath.EndsWith(".db", StringComparison.OrdinalIgnoreCase) || 
                 fileName.Equals("manifest.json", StringComparison.OrdinalIgnoreCase) ||
                 fileName.Equals("launcher_log.txt", StringComparison.OrdinalIgnoreCase) ||
                 fileName.Equals("version.dat", StringComparison.OrdinalIgnoreCase))

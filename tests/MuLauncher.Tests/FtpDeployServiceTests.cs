@@ -65,8 +65,9 @@ public sealed class FtpDeployServiceTests : IAsyncLifetime
 
         string remote = Path.Combine(_serverRoot.Path, "public_html", "updates");
         string script = File.ReadAllText(Path.Combine(remote, FtpDeployService.DeployScriptFileName));
-        Assert.Equal(FtpDeployService.GetDeployScriptContent(), script);
-        Assert.Contains("$token = '" + FtpDeployService.DeployScriptToken + "';", script);
+        Assert.Equal(service.GetDeployScriptContent(), script);
+        Assert.Contains("$token = '" + service.DeployScriptToken + "';", script);
+        Assert.NotEqual(service.DeployScriptToken, Service().DeployScriptToken);
         Assert.Equal(File.ReadAllBytes(manifest), File.ReadAllBytes(Path.Combine(remote, "manifest.json")));
         Assert.Equal(File.ReadAllBytes(zip), File.ReadAllBytes(Path.Combine(remote, "patch.zip")));
     }
@@ -83,5 +84,19 @@ public sealed class FtpDeployServiceTests : IAsyncLifetime
         Assert.False(File.Exists(Path.Combine(_serverRoot.Path, "stale.bmd")));
         Assert.Equal("exe", File.ReadAllText(Path.Combine(_serverRoot.Path, "main.exe")));
         Assert.Equal("player", File.ReadAllText(Path.Combine(_serverRoot.Path, "Data", "Player.bmd")));
+    }
+
+    [Fact]
+    public async Task UploadManifestAndUpdate_KeepsAManifestFromOutsideTheSourceFolder()
+    {
+        using var output = new TempFolder();
+        string manifest = output.Write("manifest.json", "{\"Signature\":\"AB\"}");
+        _local.Write("main.exe", "exe");
+
+        await Service().UploadManifestAndUpdateAsync(manifest, _local.Path, "/updates", null);
+
+        string remote = Path.Combine(_serverRoot.Path, "updates");
+        Assert.Equal(File.ReadAllBytes(manifest), File.ReadAllBytes(Path.Combine(remote, "manifest.json")));
+        Assert.Equal("exe", File.ReadAllText(Path.Combine(remote, "main.exe")));
     }
 }
