@@ -34,7 +34,7 @@ namespace MuLauncher.Admin.Controls
             _visuals.Add(_left);
             _visuals.Add(_right);
 
-            // روی درگ مقابض، منطق ریسایز را صدا بزن:
+            // Dragging a thumb calls the resize logic:
             _topLeft.DragDelta += (s, e) => Resize(-1, -1, e);
             _topRight.DragDelta += (s, e) => Resize(1, -1, e);
             _bottomLeft.DragDelta += (s, e) => Resize(-1, 1, e);
@@ -47,7 +47,7 @@ namespace MuLauncher.Admin.Controls
 
         private Thumb BuildThumb(Cursor cursor)
         {
-            var t = new Thumb
+            return new Thumb
             {
                 Cursor = cursor,
                 Width = 10, Height = 10,
@@ -56,7 +56,6 @@ namespace MuLauncher.Admin.Controls
                 BorderBrush = new SolidColorBrush(Colors.White),
                 BorderThickness = new Thickness(1)
             };
-            return t;
         }
 
         /// <summary>
@@ -101,7 +100,7 @@ namespace MuLauncher.Admin.Controls
             double deltaY = e.VerticalChange;
             double deltaX = e.HorizontalChange;
 
-            // اندازه باید مثبت بماند؛ حرکت همزمان چپ/بالا:
+            // The size must stay positive; the left/top edge moves together with it:
             if (dirY != 0)
             {
                 // A step that would bring the height to zero or below is dropped whole, top shift
