@@ -136,7 +136,7 @@ public partial class MainWindow : Window
 
     #endregion
 
-    #region Settings Persistance
+    #region Settings Persistence
 
     private void LoadAdminSettings()
     {
@@ -240,9 +240,7 @@ public partial class MainWindow : Window
     {
         if (string.IsNullOrWhiteSpace(domain)) return false;
         // Permitir solo el host y puerto, sin esquema
-        var regex = new System.Text.RegularExpressions.Regex(@"^[a-zA-Z0-9.-]+(:[0-9]+)?$");
-        if (!regex.IsMatch(domain)) return false;
-        return true;
+        return Regex.IsMatch(domain, @"^[a-zA-Z0-9.-]+(:[0-9]+)?$");
     }
 
     private void BtnSaveSettings_Click(object sender, RoutedEventArgs e)
@@ -953,7 +951,7 @@ public partial class MainWindow : Window
             
             await ftpService.EnsureDeployScriptAsync(remotePath);
             
-            LblStatus.Text = $"Subiendo ZIP y manifiesto...";
+            LblStatus.Text = "Subiendo ZIP y manifiesto...";
             await ftpService.UploadZipAndManifestAsync(zipPath, manifestPath, remotePath, ftpProgress);
 
             // 3. Trigger HTTP Deploy Script
@@ -962,12 +960,12 @@ public partial class MainWindow : Window
             // path segment with deploy_patch.php.
             if (!deployUrl.EndsWith("/")) deployUrl += "/";
             
-            Uri scriptUrl = new Uri(new Uri(deployUrl), "deploy_patch.php");
+            Uri scriptUrl = new Uri(new Uri(deployUrl), FtpDeployService.DeployScriptFileName);
             using var httpClient = new HttpClient();
             
             string query = $"?file={System.Net.WebUtility.UrlEncode(zipName)}&token={System.Net.WebUtility.UrlEncode(ftpService.DeployScriptToken)}";
             
-            LblStatus.Text = $"Desplegando parche en el servidor...";
+            LblStatus.Text = "Desplegando parche en el servidor...";
             var response = await httpClient.GetAsync(new Uri(scriptUrl + query));
             string responseBody = await response.Content.ReadAsStringAsync();
 
@@ -1179,7 +1177,7 @@ public partial class MainWindow : Window
             }
             catch { }
 
-            // Processing background image - SIMPLE APPROACH: Copy to Data folder (or root if not found)
+            // Background image: copied to the Data folder, or to the root if that folder cannot be created
             if (!string.IsNullOrWhiteSpace(TxtCustomBackground?.Text) && File.Exists(TxtCustomBackground.Text))
             {
                 try
@@ -1218,8 +1216,7 @@ public partial class MainWindow : Window
             }
 
             string outputDll = Path.Combine(targetDir, "Launcher.Config.dll");
-            string output;
-            bool success = _compilerService.CompileConfigDll(config, outputDll, out output);
+            bool success = _compilerService.CompileConfigDll(config, outputDll, out string output);
 
             if (success)
             {
@@ -1588,7 +1585,7 @@ public partial class MainWindow : Window
                 }
                 else
                 {
-                    MessageBox.Show("No se pudo cargar ButtonStyles.xaml desde ninguna ruta.\nÚltimo error: " + (lastEx?.Message));
+                    MessageBox.Show("No se pudo cargar ButtonStyles.xaml desde ninguna ruta.\nÚltimo error: " + lastEx?.Message);
                     return;
                 }
             }
@@ -1970,7 +1967,7 @@ public partial class MainWindow : Window
                     {
                         if (_selectedElement.Tag != null)
                         {
-                            string tagStr = (_selectedElement.Tag).ToString();
+                            string tagStr = _selectedElement.Tag.ToString();
                             if (!string.IsNullOrEmpty(tagStr))
                             {
                                 var brush = new BrushConverter().ConvertFromString(tagStr) as SolidColorBrush;
@@ -1990,7 +1987,7 @@ public partial class MainWindow : Window
             {
                 foreach (ComboBoxItem item in CmbProgressBarStyle.Items)
                 {
-                    if ((item.Tag)?.ToString() == _progressBarStyle)
+                    if (item.Tag?.ToString() == _progressBarStyle)
                     {
                         CmbProgressBarStyle.SelectedItem = item;
                         break;
@@ -2109,7 +2106,7 @@ public partial class MainWindow : Window
         var combo = sender as ComboBox;
         if (combo?.SelectedItem is not ComboBoxItem selectedItem) return;
 
-        string styleTag = (selectedItem.Tag)?.ToString() ?? "";
+        string styleTag = selectedItem.Tag?.ToString() ?? "";
 
         if (_selectedElement.Name == "SimStartButton") _startButtonStyle = styleTag;
         else if (_selectedElement.Name == "SimNewsButton") _newsButtonStyle = styleTag;
@@ -2144,7 +2141,7 @@ public partial class MainWindow : Window
         var combo = sender as ComboBox;
         if (combo?.SelectedItem is not ComboBoxItem selectedItem) return;
 
-        string styleTag = (selectedItem.Tag)?.ToString() ?? "";
+        string styleTag = selectedItem.Tag?.ToString() ?? "";
         _progressBarStyle = styleTag;
         ApplyStyleToSimProgressBar(styleTag);
 
@@ -2163,7 +2160,7 @@ public partial class MainWindow : Window
     {
         foreach (ComboBoxItem item in combo.Items)
         {
-            if ((item.Tag)?.ToString() == tag)
+            if (item.Tag?.ToString() == tag)
             {
                 combo.SelectedItem = item;
                 break;
@@ -2200,7 +2197,7 @@ public partial class MainWindow : Window
         double radius = 0;
         // The ComboBox Tag holds the radius: "0" for square and "10" for rounded. Any tag that
         // fails to parse means 0.
-        if (Double.TryParse(tag, out double r)) radius = r;
+        if (double.TryParse(tag, out double r)) radius = r;
 
         ApplyCornerRadius(_selectedElement, radius);
     }
@@ -2286,8 +2283,8 @@ public partial class MainWindow : Window
         double draggedH = dragged.ActualHeight;
         double right = left + draggedW;
         double bottom = top + draggedH;
-        double hCenterDraggedU = left + draggedW / 2;
-        double vCenterDraggedU = top + draggedH / 2;
+        double hCenterDragged = left + draggedW / 2;
+        double vCenterDragged = top + draggedH / 2;
 
         List<string> hints = new List<string>();
         FrameworkElement? closestElement = null;
@@ -2318,7 +2315,7 @@ public partial class MainWindow : Window
             double otherVCenter = otherTop + otherH / 2;
 
             // Track closest element
-            double centerDist = Math.Sqrt(Math.Pow(hCenterDraggedU - otherHCenter, 2) + Math.Pow(vCenterDraggedU - otherVCenter, 2));
+            double centerDist = Math.Sqrt(Math.Pow(hCenterDragged - otherHCenter, 2) + Math.Pow(vCenterDragged - otherVCenter, 2));
             if (centerDist < minCenterDist)
             {
                 minCenterDist = centerDist;
@@ -2340,7 +2337,7 @@ public partial class MainWindow : Window
                 // horizontal center is close to it. Example: left=100 and width=50 against a guide
                 // at 148 gives right=150, so dist=2 and the guide is drawn.
                 double dist = Math.Min(Math.Abs(left - guide.Val), Math.Abs(right - guide.Val));
-                dist = Math.Min(dist, Math.Abs(hCenterDraggedU - guide.Val));
+                dist = Math.Min(dist, Math.Abs(hCenterDragged - guide.Val));
                 
                 if (dist < threshold)
                 {
@@ -2367,7 +2364,7 @@ public partial class MainWindow : Window
             foreach (var guide in yGuides)
             {
                 double dist = Math.Min(Math.Abs(top - guide.Val), Math.Abs(bottom - guide.Val));
-                dist = Math.Min(dist, Math.Abs(vCenterDraggedU - guide.Val));
+                dist = Math.Min(dist, Math.Abs(vCenterDragged - guide.Val));
                 
                 if (dist < threshold)
                 {
